@@ -75,7 +75,7 @@ namespace ServiceApp.Tests
         }
 
         [Fact]
-        public void StartCamera_OnTheStillDeviceWhileStreaming_OpensNoPreviewButKeepsControl()
+        public void StartCamera_WhileTheDeviceStreams_OpensNoPreviewButKeepsControl()
         {
             plugIn("CS-700");
 

@@ -175,9 +175,15 @@ int coreCliCmd(const char *cmd, char *rsp, int len)
     return rc;
 }
 
+/* A detached device reads and writes no file. */
+static FILE *openOnDevice(const char *path, const char *mode)
+{
+    return mConnected ? fopen(path, mode) : NULL;
+}
+
 int updateFirmware(const char *bundle, PercentCallback updateFwCb)
 {
-    FILE *f = mConnected ? fopen(bundle, "rb") : NULL;
+    FILE *f = openOnDevice(bundle, "rb");
     if (f == NULL)
     {
         return 1;
@@ -213,7 +219,7 @@ int updateFirmware(const char *bundle, PercentCallback updateFwCb)
 static FILE *openInFolder(const char *folder, const char *name, char *path, size_t pathSize)
 {
     snprintf(path, pathSize, "%s/%s", folder, name);
-    return mConnected ? fopen(path, "w") : NULL;
+    return openOnDevice(path, "w");
 }
 
 int downloadLogs(const char *filepath, PercentCallback downloadLogsCb)
@@ -277,7 +283,7 @@ int exportConfig(const char *config, FileCallback exportConfigCb)
 
 int importConfig(const char *filepath, FileCallback importConfigCb)
 {
-    FILE *f = mConnected ? fopen(filepath, "r") : NULL;
+    FILE *f = openOnDevice(filepath, "r");
     if (f == NULL)
     {
         return 1;

@@ -125,6 +125,9 @@ namespace Service
             mIcc.Set(CameraControlProperty.Pan, panDef, CameraControlFlags.Manual);
             mIcc.Set(CameraControlProperty.Tilt, tiltDef, CameraControlFlags.Manual);
             mIcc.Set(CameraControlProperty.Zoom, zoomDef, CameraControlFlags.Manual);
+            mPan = panDef;
+            mTilt = tiltDef;
+            mZoom = zoomDef;
         }
 
 

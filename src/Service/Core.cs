@@ -585,7 +585,7 @@ namespace Service
         }
         public int getCameraBrightness()
         {
-            CoreMessage m = new CoreMessage("get camera-brightness", "");
+            CoreMessage m = new CoreMessage("cam.camera-brightness", "");
             m.setType(CoreMessage.GET);
             mCommandToCoreQueue.Add(m);
             return 100;
@@ -616,6 +616,7 @@ namespace Service
         {
             CoreMessage m = new CoreMessage("camera-sharpness " + val, "");
             m.setType(CoreMessage.SET);
+            mCommandToCoreQueue.Add(m);
         }
 
         public void setCameraHue(String val)

@@ -21,8 +21,8 @@ namespace Service
             mValue = value;
             // New messages default to GET until setType changes the type.
             mGetSet = GET;
-            // Each construction sets the calling thread's culture to en-US. Parsing with
-            // CurrentCulture below then expects a dot as the decimal separator on that thread.
+            // Each construction sets the calling thread's culture to en-US. Doubles below are
+            // converted with the invariant culture, so they take a dot on any thread.
             Thread.CurrentThread.CurrentCulture = new System.Globalization.CultureInfo("en-US");
         }
 
@@ -51,7 +51,7 @@ namespace Service
 
         public double getValueDouble()
         {
-            return double.Parse(mValue, System.Globalization.CultureInfo.CurrentCulture);
+            return double.Parse(mValue, System.Globalization.CultureInfo.InvariantCulture);
         }
 
         public Int32 getValueInt()
@@ -83,7 +83,7 @@ namespace Service
 
         public static string getStringFromDouble(Double val)
         {
-            return val.ToString();
+            return val.ToString(System.Globalization.CultureInfo.InvariantCulture);
         }
 
         public static string getStringFromInt(Int32 val)

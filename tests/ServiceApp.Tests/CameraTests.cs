@@ -50,6 +50,13 @@ namespace ServiceApp.Tests
             Assert.Equal(0, mCamera.getPan());
             Assert.Equal(0, mCamera.getTilt());
             Assert.Equal(100, mCamera.getZoom());
+            // The same values again move the camera back from its defaults.
+            mCamera.setPan(30);
+            mCamera.setTilt(-20);
+            mCamera.setZoom(250);
+            Assert.Equal(30, mCamera.getPan());
+            Assert.Equal(-20, mCamera.getTilt());
+            Assert.Equal(250, mCamera.getZoom());
 
             mCamera.CloseCameraStream();
             Assert.False(mControl.CameraCreated);

@@ -1,4 +1,6 @@
 using System;
+using System.Globalization;
+using System.Threading;
 using Service;
 using Xunit;
 
@@ -20,6 +22,23 @@ namespace ServiceApp.Tests
         {
             Assert.Equal(3, new CoreMessage("audio.eq", "3").getValueInt());
             Assert.Throws<FormatException>(() => new CoreMessage("net.dns2", "").getValueInt());
+        }
+
+        [Fact]
+        public void Doubles_TakeADotWhateverTheThreadsCulture()
+        {
+            CoreMessage m = new CoreMessage("audio.analog-audio-in-gain", "5.5");
+            CultureInfo culture = Thread.CurrentThread.CurrentCulture;
+            Thread.CurrentThread.CurrentCulture = new CultureInfo("de-DE");
+            try
+            {
+                Assert.Equal("5.5", CoreMessage.getStringFromDouble(5.5));
+                Assert.Equal(5.5, m.getValueDouble());
+            }
+            finally
+            {
+                Thread.CurrentThread.CurrentCulture = culture;
+            }
         }
     }
 }

@@ -149,6 +149,12 @@ namespace ServiceApp.Tests
             assertReceived("cam.camera-brightness", "30");
             assertReceived("cam.camera-contrast", "7");
             Assert.DoesNotContain("set camera-brightness 20\n", downloadDeviceLog());
+
+            mCore.setCameraSharpnessLevel("9");
+            mCore.getCameraBrightness();
+            mCore.send(new CoreMessage("cam.camera-sharpness", ""), false);
+            assertReceived("cam.camera-brightness", "30");
+            assertReceived("cam.camera-sharpness", "9");
         }
 
         [Fact]

@@ -591,7 +591,7 @@ namespace ServiceWpf
                                 // Basically to get around a previous D-bus timing issue (bug?); we need to start the manipulation of the camera object in a separate thread.
                                 Thread dbus = new Thread(() =>
                                 {
-                                    this.Dispatcher.BeginInvoke(new Action(() =>
+                                    this.Dispatcher.Invoke(new Action(() =>
                                     {
                                         // Currently there is workaround for the CS-700 where the alternate US-700 camera SW will force the camera off
                                         // through a forced stop and failure due to camera already off or doing an update (busy)
@@ -601,15 +601,20 @@ namespace ServiceWpf
 
                                         setCameraTab(true);
                                         Window_Closed(null, null);
+                                    }));
 
-                                        bool save = updateInProgress;
+                                    // The waits run on this thread, so the window stays responsive
+                                    bool save = updateInProgress;
 
-                                        if (updateInProgress)
-                                        {
-                                            Thread.Sleep(15000);
-                                        }
-                                        
-                                        Thread.Sleep(2000);
+                                    if (updateInProgress)
+                                    {
+                                        Thread.Sleep(15000);
+                                    }
+
+                                    Thread.Sleep(2000);
+
+                                    this.Dispatcher.BeginInvoke(new Action(() =>
+                                    {
                                         setStatus("");
 
                                         resetPrivateVars();
@@ -1416,8 +1421,8 @@ namespace ServiceWpf
             if (MessageBox.Show("Do you want to restart the CS-700?", "Restart CS-700", MessageBoxButton.YesNo, MessageBoxImage.Question) == MessageBoxResult.Yes)
             {
                 mCore.setRestart();
+                setStatus("Restarting CS-700");
             }
-            setStatus("Restarting CS-700");
         }
 
         private void buttonResetDefaults_Click(object sender, RoutedEventArgs e)

@@ -238,7 +238,7 @@ namespace Service
             mNotifyFromCoreQueue = new BlockingCollection<CoreMessage>();
             mCommandToCoreQueue = new BlockingCollection<CoreMessage>();
             mSliderValueChangedQueue = new BlockingCollection<string>();
-            // The return code sets the connection mode read by isNotConnected, isHid and isBluk: 0
+            // The return code sets the connection mode read by isNotConnected, isHid and isBulk: 0
             // means not connected, 1 means HID and 2 means bulk. A failure to enable notifications
             // below also forces it to 0.
             mConnectionCode = devAttach(0, debugCallback, eventCallback);
@@ -387,7 +387,7 @@ namespace Service
             mCommandToCoreQueue.Add(m);
         }
 
-        public bool isBluk()
+        public bool isBulk()
         {
             if (mConnectionCode == 2)
             {
@@ -533,7 +533,6 @@ namespace Service
 
             String cmd = "cam-image-apply-defaults";
             CoreMessage cm = new CoreMessage(cmd, "");
-            cm = new CoreMessage(cmd, "");
             cm.setType(CoreMessage.SET_RAW);
             mCommandToCoreQueue.Add(cm);
         }

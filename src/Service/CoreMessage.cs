@@ -12,7 +12,7 @@ namespace Service
     {
         private string mProperty;
         private string mValue;
-        private string mGetSet;
+        private string mType;
 
 
         public CoreMessage(string property, string value)
@@ -20,7 +20,7 @@ namespace Service
             mProperty = property;
             mValue = value;
             // New messages default to GET until setType changes the type.
-            mGetSet = GET;
+            mType = GET;
             // Each construction sets the calling thread's culture to en-US. Doubles below are
             // converted with the invariant culture, so they take a dot on any thread.
             Thread.CurrentThread.CurrentCulture = new System.Globalization.CultureInfo("en-US");
@@ -64,12 +64,12 @@ namespace Service
 
         public void setType(string type)
         {
-            mGetSet = type;
+            mType = type;
         }
 
         public string getType()
         {
-            return mGetSet;
+            return mType;
         }
 
         public static string getStringFromBoolean(bool val)

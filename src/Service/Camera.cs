@@ -193,8 +193,7 @@ namespace Service
                 String devName = cc.Devices[i].Name;
                 if (devName.Equals("CS-700") || devName.Equals("CS-700 Video"))
                 {
-                    DsDevice camDev = null;
-                    camDev = cc.Devices[i];
+                    DsDevice camDev = cc.Devices[i];
                     if (camDev != null)
                     {
                         ret = 1;

@@ -64,7 +64,7 @@ namespace Service
             }
         }
 
-        private void Button_ClickCandel(object sender, RoutedEventArgs e)
+        private void Button_ClickCancel(object sender, RoutedEventArgs e)
         {
             ((ServiceWpf.MainWindow)mOwner).setNoPasswordChoice();
             ((ServiceWpf.MainWindow)mOwner).init();
@@ -110,10 +110,8 @@ namespace Service
 
         public static String getMd5Sum(String pass)
         {
-            String str = pass;
-
             // encode text as a byte array
-            byte[] bytes = new UTF8Encoding().GetBytes(str);
+            byte[] bytes = new UTF8Encoding().GetBytes(pass);
 
             // calculate checksum and format as hex
             return BitConverter

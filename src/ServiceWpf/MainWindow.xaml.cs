@@ -663,7 +663,7 @@ namespace ServiceWpf
                     // Service Bluetooth button icon.
                     if (m.getProperty().Equals("bt.bt-status"))
                     {
-                        changeBleutoothButtons(m.getValue());
+                        changeBluetoothButtons(m.getValue());
                     }
                     else if (m.getProperty().Equals("bt.bt-connected"))
                     {
@@ -706,7 +706,7 @@ namespace ServiceWpf
                                 {
                                     setCameraStatus("Camera stopped or busy");
                                     x = 100;
-                                    setCameraSlidersInvisiblity(false);
+                                    setCameraSlidersEnabled(false);
                                 }
                                 Thread.Sleep(500);
                             }
@@ -716,7 +716,7 @@ namespace ServiceWpf
                                 cameraInvisible = false;
                                 mouseOverCameraStart = false;
                                 setCameraTab(true);
-                                setCameraSlidersInvisiblity(true);
+                                setCameraSlidersEnabled(true);
                             }
                         }
                         else
@@ -737,7 +737,7 @@ namespace ServiceWpf
                                 Thread.Sleep(20);
                             }
 
-                            setCameraSlidersInvisiblity(true);
+                            setCameraSlidersEnabled(true);
 
                             setCameraStatus("CS-700 camera is being setup...");
                             setStatus("CS-700 camera is being setup......");
@@ -746,7 +746,7 @@ namespace ServiceWpf
                             if (!cameraStarted)
                         {
                             cameraStopped = false;
-                            setCameraSlidersInvisiblity(true);
+                            setCameraSlidersEnabled(true);
 
                             // Wait for the first through-put to occur to determine if the Mode was already streaming
                             // This is just so something other than a simple timeout, not 100% guaranteed for the first through-put
@@ -1096,7 +1096,7 @@ namespace ServiceWpf
                 tabBluetooth.Dispatcher.BeginInvoke(new Action(() => buttonDisconnectBluetoothDevice8.Visibility = Visibility.Hidden));
             }
         }
-        private void changeBleutoothButtons(String v)
+        private void changeBluetoothButtons(String v)
         {
             // Change the Pairing Controls
             if (v.Equals("Off"))
@@ -1542,7 +1542,7 @@ namespace ServiceWpf
         }
 
         // Easy way
-        public void setCameraSlidersInvisiblity(Boolean val)
+        public void setCameraSlidersEnabled(Boolean val)
         {
             tabCamera.Dispatcher.BeginInvoke(new Action(() => sliderPan.IsEnabled = val));
             tabCamera.Dispatcher.BeginInvoke(new Action(() => sliderTilt.IsEnabled = val));
@@ -1579,7 +1579,7 @@ namespace ServiceWpf
         {
             Boolean bReturn = false;
 
-            switch ((mCameraCommandList)val)
+            switch (val)
             {
                 case mCameraCommandList.startCamera:
                     {
@@ -2221,8 +2221,7 @@ namespace ServiceWpf
                     int currentSliderValue = (int)sliderBrightness.Value;
                     string currentSliderText = currentSliderValue.ToString();
                     mCore.addSliderValueChangedToQ(currentSliderText);
-                    int QSize = mCore.getSliderValueChangedQCount();
-                }
+                    }
             }
         }
 
@@ -2235,8 +2234,7 @@ namespace ServiceWpf
                     int currentSliderValue = (int)sliderBrightness.Value;
                     string currentSliderText = currentSliderValue.ToString();
                     mCore.addSliderValueChangedToQ(currentSliderText);
-                    int QSize = mCore.getSliderValueChangedQCount();
-                    string newSliderText = mCore.takeSliderValueChangedFromQ();
+                        string newSliderText = mCore.takeSliderValueChangedFromQ();
                     mCore.setCameraBrightness(newSliderText);
                 }
             }
@@ -2271,7 +2269,6 @@ namespace ServiceWpf
                 int currentSliderValue = (int)sliderBacklight.Value;
                 string currentSliderText = currentSliderValue.ToString();
                 mCore.addSliderValueChangedToQ(currentSliderText);
-                int QSize = mCore.getSliderValueChangedQCount();
             }
         }
 
@@ -2282,7 +2279,6 @@ namespace ServiceWpf
                 int currentSliderValue = (int)sliderBacklight.Value;
                 string currentSliderText = currentSliderValue.ToString();
                 mCore.addSliderValueChangedToQ(currentSliderText);
-                int QSize = mCore.getSliderValueChangedQCount();
                 string newSliderText = mCore.takeSliderValueChangedFromQ();
                 mCore.setCameraBacklight(newSliderText);
             }
@@ -2305,7 +2301,6 @@ namespace ServiceWpf
                 int currentSliderValue = (int)sliderContrast.Value;
                 string currentSliderText = currentSliderValue.ToString();
                 mCore.addSliderValueChangedToQ(currentSliderText);
-                int QSize = mCore.getSliderValueChangedQCount();
             }
         }
 
@@ -2316,7 +2311,6 @@ namespace ServiceWpf
                 int currentSliderValue = (int)sliderContrast.Value;
                 string currentSliderText = currentSliderValue.ToString();
                 mCore.addSliderValueChangedToQ(currentSliderText);
-                int QSize = mCore.getSliderValueChangedQCount();
                 string newSliderText = mCore.takeSliderValueChangedFromQ();
                 mCore.setCameraContrast(newSliderText);
             }
@@ -2339,7 +2333,6 @@ namespace ServiceWpf
                 int currentSliderValue = (int)sliderSaturation.Value;
                 string currentSliderText = currentSliderValue.ToString();
                 mCore.addSliderValueChangedToQ(currentSliderText);
-                int QSize = mCore.getSliderValueChangedQCount();
             }
         }
 
@@ -2350,7 +2343,6 @@ namespace ServiceWpf
                 int currentSliderValue = (int)sliderSaturation.Value;
                 string currentSliderText = currentSliderValue.ToString();
                 mCore.addSliderValueChangedToQ(currentSliderText);
-                int QSize = mCore.getSliderValueChangedQCount();
                 string newSliderText = mCore.takeSliderValueChangedFromQ();
                 mCore.setCameraSaturation(newSliderText);
             }
@@ -2383,7 +2375,6 @@ namespace ServiceWpf
                 int currentSliderValue = (int)sliderSharpness.Value;
                 string currentSliderText = currentSliderValue.ToString();
                 mCore.addSliderValueChangedToQ(currentSliderText);
-                int QSize = mCore.getSliderValueChangedQCount();
             }
         }
 
@@ -2394,7 +2385,6 @@ namespace ServiceWpf
                 int currentSliderValue = (int)sliderSharpness.Value;
                 string currentSliderText = currentSliderValue.ToString();
                 mCore.addSliderValueChangedToQ(currentSliderText);
-                int QSize = mCore.getSliderValueChangedQCount();
                 string newSliderText = mCore.takeSliderValueChangedFromQ();
                 mCore.setCameraSharpness(newSliderText);
             }
@@ -2427,7 +2417,6 @@ namespace ServiceWpf
                 int currentSliderValue = (int)sliderHue.Value;
                 string currentSliderText = currentSliderValue.ToString();
                 mCore.addSliderValueChangedToQ(currentSliderText);
-                int QSize = mCore.getSliderValueChangedQCount();
             }
         }
 
@@ -2438,7 +2427,6 @@ namespace ServiceWpf
                 int currentSliderValue = (int)sliderHue.Value;
                 string currentSliderText = currentSliderValue.ToString();
                 mCore.addSliderValueChangedToQ(currentSliderText);
-                int QSize = mCore.getSliderValueChangedQCount();
                 string newSliderText = mCore.takeSliderValueChangedFromQ();
                 mCore.setCameraHue(newSliderText);
             }
@@ -2471,7 +2459,6 @@ namespace ServiceWpf
                 int currentSliderValue = (int)sliderGamma.Value;
                 string currentSliderText = currentSliderValue.ToString();
                 mCore.addSliderValueChangedToQ(currentSliderText);
-                int QSize = mCore.getSliderValueChangedQCount();
             }
         }
 
@@ -2482,7 +2469,6 @@ namespace ServiceWpf
                 int currentSliderValue = (int)sliderGamma.Value;
                 string currentSliderText = currentSliderValue.ToString();
                 mCore.addSliderValueChangedToQ(currentSliderText);
-                int QSize = mCore.getSliderValueChangedQCount();
                 string newSliderText = mCore.takeSliderValueChangedFromQ();
                 mCore.setCameraGamma(newSliderText);
             }

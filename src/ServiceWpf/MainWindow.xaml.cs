@@ -2221,7 +2221,7 @@ namespace ServiceWpf
                     int currentSliderValue = (int)sliderBrightness.Value;
                     string currentSliderText = currentSliderValue.ToString();
                     mCore.addSliderValueChangedToQ(currentSliderText);
-                    }
+                }
             }
         }
 
@@ -2234,7 +2234,7 @@ namespace ServiceWpf
                     int currentSliderValue = (int)sliderBrightness.Value;
                     string currentSliderText = currentSliderValue.ToString();
                     mCore.addSliderValueChangedToQ(currentSliderText);
-                        string newSliderText = mCore.takeSliderValueChangedFromQ();
+                    string newSliderText = mCore.takeSliderValueChangedFromQ();
                     mCore.setCameraBrightness(newSliderText);
                 }
             }
